@@ -68,35 +68,35 @@ public static class CliApp
                 case "info": return Info(rest, c);
                 case "merge": return Merge(rest, c);
                 case "split": return Split(rest, c);
-                case "rotate": return Single(rest, c, Feature.RotatePages,
+                case "rotate": return Single(rest, c, Feature.Rotate,
                     (d, pw, o) => PdfEngine.Rotate(d, o.Option("--pages"), o.Int("--degrees", required: true), pw));
-                case "extract": return Single(rest, c, Feature.ExtractPages,
+                case "extract": return Single(rest, c, Feature.Extract,
                     (d, pw, o) => PdfEngine.Extract(d, o.Required("--pages"), pw));
-                case "delete": return Single(rest, c, Feature.DeletePages,
+                case "delete": return Single(rest, c, Feature.Delete,
                     (d, pw, o) => PdfEngine.Delete(d, o.Required("--pages"), pw));
-                case "reorder": return Single(rest, c, Feature.Rearrange,
+                case "reorder": return Single(rest, c, Feature.Reorder,
                     (d, pw, o) => PdfEngine.Reorder(d, o.Required("--order"), pw));
-                case "compress": return Single(rest, c, Feature.CompressPdf, (d, pw, o) => Compress(d, pw, o, c));
+                case "compress": return Single(rest, c, Feature.Compress, (d, pw, o) => Compress(d, pw, o, c));
                 case "watermark": return Single(rest, c, Feature.Watermark,
                     (d, pw, o) => PdfEngine.Watermark(d, new WatermarkOptions(
                         o.Required("--text"), o.Option("--pages"), o.Double("--opacity", 0.25), o.Double("--angle", 45),
                         o.Double("--size", 0), o.Option("--color") ?? "808080", o.Flag("--behind")), pw));
-                case "number": return Single(rest, c, Feature.AddPageNumbers,
+                case "number": return Single(rest, c, Feature.PageNumbers,
                     (d, pw, o) => PdfEngine.AddPageNumbers(d, new PageNumberOptions(
                         o.Option("--pages"), ParseCorner(o.Option("--position") ?? "bottom-center"),
                         o.Option("--format") ?? "Page {n} of {total}", o.Int("--start", 1),
                         o.Double("--size", 10), 24), pw));
-                case "flatten": return Single(rest, c, Feature.FlattenForms, (d, pw, _) => PdfEngine.Flatten(d, pw));
-                case "sign-image": return Single(rest, c, Feature.SignImage, SignImage);
+                case "flatten": return Single(rest, c, Feature.Flatten, (d, pw, _) => PdfEngine.Flatten(d, pw));
+                case "sign-image": return Single(rest, c, Feature.SignatureImage, SignImage);
                 case "annotate": return Single(rest, c, Feature.Annotate, Annotate);
-                case "protect": return Single(rest, c, Feature.ProtectPdf,
+                case "protect": return Single(rest, c, Feature.Protect,
                     (d, pw, o) => PdfEngine.Protect(d, new ProtectOptions(
                         o.Secret("--user-password") ?? throw new ArgumentException("--user-password is needed."),
                         o.Secret("--owner-password"),
                         AllowPrint: !o.Flag("--no-print"), AllowCopy: !o.Flag("--no-copy"), AllowModify: !o.Flag("--no-modify"),
-                        AllowAnnotate: !o.Flag("--no-annotate"), AllowFill: !o.Flag("--no-forms"),
+                        AllowAnnotate: !o.Flag("--no-annotate"), AllowFillForms: !o.Flag("--no-forms"),
                         AllowAssemble: !o.Flag("--no-assemble"), Aes128: o.Flag("--aes128")), pw));
-                case "unprotect": return Single(rest, c, Feature.UnlockPdf,
+                case "unprotect": return Single(rest, c, Feature.Unprotect,
                     (d, pw, _) => PdfEngine.Unprotect(d, pw ?? throw new ArgumentException("--password is needed.")));
                 case "fill": return Fill(rest, c);
                 case "images": return Images(rest, c);
@@ -174,7 +174,7 @@ public static class CliApp
     {
         var o = new Opts(args);
         if (o.Positional.Length != 1) throw new ArgumentException("Give exactly one input file.");
-        // The command's own feature is checked first; a batch needs BatchFolders as well, checked
+        // The command's own feature is checked first; a batch needs Batch as well, checked
         // below.
         if (!c.Allow(feature)) return 2;
         var input = o.Positional[0];
@@ -183,7 +183,7 @@ public static class CliApp
         byte[] data;
         if (input.Contains('*') || input.Contains('?'))
         {
-            if (!c.Allow(Feature.BatchFolders)) return 2;
+            if (!c.Allow(Feature.Batch)) return 2;
             var outDir = o.Required("--out-dir");
             var dir = Path.GetDirectoryName(input);
             if (string.IsNullOrEmpty(dir)) dir = ".";
@@ -343,7 +343,7 @@ public static class CliApp
     {
         var o = new Opts(args);
         if (o.Positional.Length != 1) throw new ArgumentException("Give exactly one input file.");
-        if (!c.Allow(Feature.FillForms)) return 2;
+        if (!c.Allow(Feature.FillForm)) return 2;
         var path = InputFile(o.Positional[0]);
         var data = File.ReadAllBytes(path);
         if (o.Flag("--list"))
@@ -402,7 +402,7 @@ public static class CliApp
             // The page number is padded to three digits, e.g. page 7 gives "-page-007", so names
             // sort in page order up to page 999.
             var target = Path.Combine(dir, $"{baseName}-page-{page.PageNumber:000}.png");
-            WriteOutput(target, page.Png, path, force: o.Flag("--force"));
+            WriteOutput(target, page.PngBytes, path, force: o.Flag("--force"));
             c.Out.WriteLine($"Saved {target} ({page.Width} x {page.Height})");
         }
         return 0;

@@ -28,7 +28,7 @@ public static class PageSpec
 		var pages = new List<int>();
 		// Empty pieces are dropped, so "2,,5" works, while "," alone selects nothing and fails
 		// below.
-		foreach (var part in spec.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		foreach (var part in spec.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0))
 		{
 			string text = part.ToLowerInvariant();
 			if (text == "odd")

@@ -345,7 +345,7 @@ public static class PdfEngine
             {
                 // /Annots is read again for each widget. Removal walks backward by index, so the
                 // indices not yet visited stay valid.
-                var annots = page.Elements.GetArray(PdfPage.Keys.Annots);
+                var annots = page.Elements.GetArray("/Annots");
                 if (annots is null) continue;
                 for (var i = annots.Elements.Count - 1; i >= 0; i--)
                 {
@@ -607,7 +607,7 @@ public static class PdfEngine
         if (degrees % 90 != 0 || degrees == 0)
             throw new PdfEngineException(PdfFailure.BadArgument, "Rotate by 90, 180 or 270 degrees (clockwise; use -90 for counter-clockwise).");
         using var doc = PdfIo.Open(data, password, PdfDocumentOpenMode.Modify);
-        foreach (var i in PageSpec.Parse(pages, doc.PageCount, ordered: false))
+        foreach (var i in PageSpec.Parse(pages, doc.PageCount, allowRepeats: false))
             doc.Pages[i].Rotate = ((doc.Pages[i].Rotate + degrees) % 360 + 360) % 360;
         PdfIo.DropEncryption(doc);
         return PdfIo.Save(doc);
@@ -618,7 +618,7 @@ public static class PdfEngine
         using var doc = PdfIo.Open(data, password, PdfDocumentOpenMode.Modify);
         // Indices are removed highest first, so each RemoveAt leaves the lower ones pointing at
         // the same pages.
-        var remove = PageSpec.Parse(pages, doc.PageCount, ordered: false).OrderByDescending(i => i).ToList();
+        var remove = PageSpec.Parse(pages, doc.PageCount, allowRepeats: false).OrderByDescending(i => i).ToList();
         // Deleting every page is refused; at least one must remain.
         if (remove.Count >= doc.PageCount)
             throw new PdfEngineException(PdfFailure.BadArgument, "That would delete every page. A PDF needs at least one page.");
@@ -636,7 +636,7 @@ public static class PdfEngine
     {
         int pageCount;
         using (var probe = PdfIo.Open(data, password, PdfDocumentOpenMode.Import)) pageCount = probe.PageCount;
-        var wanted = PageSpec.Parse(pages, pageCount, ordered: true);
+        var wanted = PageSpec.Parse(pages, pageCount, allowRepeats: true);
         // A page named twice needs two physical copies, which removal in place cannot produce.
         if (wanted.Distinct().Count() != wanted.Count)
             return CopyPages(data, wanted, password); // subsets that repeat a page
@@ -653,7 +653,7 @@ public static class PdfEngine
         using (var probe = PdfIo.Open(data, password, PdfDocumentOpenMode.Import)) pageCount = probe.PageCount;
         var wanted = order.Trim().Equals("reverse", StringComparison.OrdinalIgnoreCase)
             ? Enumerable.Range(0, pageCount).Reverse().ToList()
-            : PageSpec.Parse(order, pageCount, ordered: false);
+            : PageSpec.Parse(order, pageCount, allowRepeats: false);
         // Every page must appear once. The message lists up to eight missing page numbers,
         // 1-based.
         if (wanted.Count != pageCount)
@@ -724,7 +724,7 @@ public static class PdfEngine
         foreach (var input in inputs)
         {
             using var src = PdfIo.Open(input.Data, input.Password, PdfDocumentOpenMode.Import);
-            foreach (var i in PageSpec.Parse(input.Pages, src.PageCount, ordered: true))
+            foreach (var i in PageSpec.Parse(input.Pages, src.PageCount, allowRepeats: true))
                 dst.AddPage(src.Pages[i]);
             // A title is carried over only when exactly one input is merged.
             if (dst.Info.Title.Length == 0 && src.Info.Title.Length > 0 && inputs.Count == 1)
@@ -740,8 +740,8 @@ public static class PdfEngine
         using (var probe = PdfIo.Open(data, password, PdfDocumentOpenMode.Import)) count = probe.PageCount;
         // Ranges are separated by ';'. Blank entries are dropped before parsing, so ";;" yields no
         // groups and hits the error below.
-        var groups = ranges.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(r => PageSpec.Parse(r, count, ordered: true)).ToList();
+        var groups = ranges.Split(';').Select(r => r.Trim()).Where(r => r.Length > 0)
+            .Select(r => PageSpec.Parse(r, count, allowRepeats: true)).ToList();
         if (groups.Count == 0)
             throw new PdfEngineException(PdfFailure.BadArgument, "Give at least one page range, ranges separated by ';' (example: 1-3;4-10).");
         return BuildParts(data, groups, password);
@@ -860,7 +860,7 @@ public static class PdfEngine
         var color = ParseColor(o.Color);
         var alpha = Math.Clamp(o.Opacity, 0.02, 1.0);
 
-        foreach (var i in PageSpec.Parse(o.Pages, doc.PageCount, ordered: false))
+        foreach (var i in PageSpec.Parse(o.Pages, doc.PageCount, allowRepeats: false))
         {
             var page = doc.Pages[i];
             using var gfx = XGraphics.FromPdfPage(page,
@@ -906,7 +906,7 @@ public static class PdfEngine
         var font = new XFont("Arial", Math.Clamp(o.FontSize, 5, 48), XFontStyleEx.Regular,
             new XPdfFontOptions(PdfFontEncoding.Unicode));
         var total = doc.PageCount;
-        var wanted = PageSpec.Parse(o.Pages, total, ordered: false);
+        var wanted = PageSpec.Parse(o.Pages, total, allowRepeats: false);
         var n = 0;
         foreach (var i in wanted)
         {
@@ -915,10 +915,10 @@ public static class PdfEngine
             // shown. {page} and {pages} use the physical document. For pages 3-5 of 10 with
             // StartAt 1: n = 1..3, total = 3, page = 3..5, pages = 10.
             var text = o.Format
-                .Replace("{n}", (o.StartAt + n).ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
-                .Replace("{total}", (o.StartAt + wanted.Count - 1).ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
-                .Replace("{page}", (i + 1).ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
-                .Replace("{pages}", total.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
+                .Replace("{n}", (o.StartAt + n).ToString(CultureInfo.InvariantCulture))
+                .Replace("{total}", (o.StartAt + wanted.Count - 1).ToString(CultureInfo.InvariantCulture))
+                .Replace("{page}", (i + 1).ToString(CultureInfo.InvariantCulture))
+                .Replace("{pages}", total.ToString(CultureInfo.InvariantCulture));
             n++;
             using var gfx = XGraphics.FromPdfPage(page);
             var (w, h) = PdfIo.UseVisualSpace(gfx, page);
@@ -960,7 +960,7 @@ public static class PdfEngine
             // The height keeps the image's aspect ratio: width 120 on an 800x400 image gives 60.
             // The Max guards a zero pixel width.
             var height = o.Width * img.PixelHeight / Math.Max(1, img.PixelWidth);
-            foreach (var i in PageSpec.Parse(o.Pages, doc.PageCount, ordered: false))
+            foreach (var i in PageSpec.Parse(o.Pages, doc.PageCount, allowRepeats: false))
             {
                 var page = doc.Pages[i];
                 using var gfx = XGraphics.FromPdfPage(page);

@@ -46,6 +46,9 @@ public enum PdfFailure
     /// <summary>The caller asked for something nonsensical (empty page list, bad rotation).</summary>
     BadArgument,
 
+    /// <summary>A page number past the end of the document.</summary>
+    OutOfRange,
+
     /// <summary>The request had nothing to apply to (e.g. fill of a PDF with no fields).</summary>
     NothingToDo
 }
