@@ -1,6 +1,5 @@
 using PageBench.Cli;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 
 namespace PageBench.Tests;
@@ -9,8 +8,6 @@ namespace PageBench.Tests;
 public sealed class CliTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("pagebench-cli-").FullName;
-
-    static CliTests() => Environment.SetEnvironmentVariable("PAGEBENCH_DATA", Directory.CreateTempSubdirectory("pagebench-data-").FullName);
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
@@ -182,12 +179,11 @@ public sealed class CliTests : IDisposable
         var png = File("sig.png", Pdfs.Png(200, 100));
         Assert.Equal(0, (await Run(true, "sign-image", a, "--image", png, "--width", "40", "--out", P("s1.pdf"))).Code);
         Assert.Equal(0, (await Run(true, "sign-image", a, "--image", png, "--width", "40", "--x", "10", "--y", "20", "--out", P("s2.pdf"))).Code);
-        // The picture's matrix: width, height, then its lower-left corner in PDF space.
         static double[] Placed(string path)
         {
             using var doc = Pdfs.Open(path);
             Assert.DoesNotContain(Pdfs.Operators(doc.Pages[0]), o => o.Name == "Do");
-            return Pdfs.Operators(doc.Pages[1]).Last(o => o.Name == "cm").Operands.Select(v => v is CInteger i ? i.Value : ((CReal)v).Value).ToArray();
+            return Pdfs.LastMatrix(doc.Pages[1]);
         }
         Assert.Equal(new double[] { 40, 0, 0, 20, 102 - 36 - 40, 36 }, Placed(P("s1.pdf")));
         Assert.Equal(new double[] { 40, 0, 0, 20, 10, 400 - 20 - 20 }, Placed(P("s2.pdf")));

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
@@ -10,6 +11,11 @@ namespace PageBench.Tests;
 /// <summary>PDFs and pictures the tests make, and ways to read the results back.</summary>
 internal static class Pdfs
 {
+    /// <summary>Settings, licence and update choices go to a folder of the test run's own.</summary>
+    [ModuleInitializer]
+    internal static void KeepDataInATempFolder()
+        => Environment.SetEnvironmentVariable("PAGEBENCH_DATA", Directory.CreateTempSubdirectory("pagebench-data-").FullName);
+
     /// <summary>Page i (1-based) is 100 + i points wide, so the page order reads back from the widths.</summary>
     public static byte[] Make(int pages, string? password = null, bool withForm = false)
     {
@@ -62,6 +68,10 @@ internal static class Pdfs
     /// <summary>The operators of a page's content, with their operands.</summary>
     public static List<COperator> Operators(PdfPage page)
         => ContentReader.ReadContent(page).OfType<COperator>().ToList();
+
+    /// <summary>The last matrix a page's content sets: for a stamped picture its width, height and lower-left corner.</summary>
+    public static double[] LastMatrix(PdfPage page)
+        => Operators(page).Last(o => o.Name == "cm").Operands.Select(v => v is CInteger i ? i.Value : ((CReal)v).Value).ToArray();
 
     public static bool HasText(PdfPage page) => Operators(page).Any(o => o.Name is "Tj" or "TJ");
 }
