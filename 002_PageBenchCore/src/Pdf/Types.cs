@@ -6,6 +6,12 @@ public enum FieldKind
     /// <summary>/FT /Tx — a single-line or multi-line text box.</summary>
     Text,
 
+    /// <summary>A text box that takes a number.</summary>
+    Numeric,
+
+    /// <summary>A text box that takes a date.</summary>
+    Date,
+
     /// <summary>/FT /Btn checkbox — a square box ticked with a checkmark.</summary>
     CheckBox,
 
@@ -50,5 +56,8 @@ public enum PdfFailure
     OutOfRange,
 
     /// <summary>The request had nothing to apply to (e.g. fill of a PDF with no fields).</summary>
-    NothingToDo
+    NothingToDo,
+
+    /// <summary>What was asked for can no longer be done, such as a pick on a page that is gone.</summary>
+    Unsupported
 }
