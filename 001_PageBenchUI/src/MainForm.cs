@@ -94,6 +94,9 @@ internal sealed class MainForm : Form
     this._tabs = new TabControl { Dock = DockStyle.Fill };
     this._updates = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Visible = false, Padding = new Padding(8, 4, 8, 4) };
     this._imgs = new ImageList { ImageSize = new Size(ThumbW, ThumbH), ColorDepth = ColorDepth.Depth32Bit };
+    // With its handle made, the list copies each picture as it is added, as the grid disposes them
+    // right after; without it Mono keeps the disposed pictures and fails to draw them.
+    _ = this._imgs.Handle;
     this._thumbs = new ListView
     {
       Dock = DockStyle.Fill,
@@ -215,11 +218,11 @@ internal sealed class MainForm : Form
     items.Add(T("Add page numbers...", PageNumbersAsync, Feature.PageNumbers));
     items.Add(new ToolStripSeparator());
     items.Add(T("Fill form fields...", FillFormAsync, Feature.FillForm));
-    items.Add(T("Flatten form (make values permanent)...", FlattenAsync, Feature.FlattenForm));
+    items.Add(T("Flatten form (make values permanent)...", FlattenAsync, Feature.Flatten));
     items.Add(new ToolStripSeparator());
     items.Add(T("Add signature image...", SignatureAsync, Feature.SignatureImage));
-    items.Add(T("Add note (click on the page)", () => BeginAnnotation(AnnotationKind.Note), Feature.Annotations));
-    items.Add(T("Add highlight (drag on the page)", () => BeginAnnotation(AnnotationKind.Highlight), Feature.Annotations));
+    items.Add(T("Add note (click on the page)", () => BeginAnnotation(AnnotationKind.Note), Feature.Annotate));
+    items.Add(T("Add highlight (drag on the page)", () => BeginAnnotation(AnnotationKind.Highlight), Feature.Annotate));
     items.Add(new ToolStripSeparator());
     items.Add(T("Protect with a password...", ProtectAsync, Feature.Protect));
     items.Add(T("Remove the password", UnprotectAsync, Feature.Unprotect));
@@ -630,7 +633,7 @@ internal sealed class MainForm : Form
   // Both are static: they only know their arguments, and MakeThumb runs on the thread pool.
   private static Bitmap MakeThumb(byte[] data, int index0, string? password)
   {
-    byte[] png = PageRenderer.Thumbnail(data, index0, 112, password).Png;
+    byte[] png = PageRenderer.Thumbnail(data, index0, 112, password).PngBytes;
     using System.IO.MemoryStream ms = new(png);
     using Image img = Image.FromStream(ms);
     Bitmap bmp = new(ThumbW, ThumbH);
@@ -756,7 +759,7 @@ internal sealed class MainForm : Form
       // thread.
       bmp = await Task.Run(() =>
       {
-        using System.IO.MemoryStream ms = new(PageRenderer.Render(data, index, 110, pw, true).Png);
+        using System.IO.MemoryStream ms = new(PageRenderer.Render(data, index, 110, pw, true).PngBytes);
         using Image img = Image.FromStream(ms);
         return new Bitmap(img);                              // detach from the stream
       });
@@ -866,11 +869,11 @@ internal sealed class MainForm : Form
         DocumentSession s = await Task.Run(() => DocumentSession.Open(path, p));
         return s;
       }
-      catch (PdfEngineException x) when (x.Failure is PdfFailure.PasswordRequired or PdfFailure.BadPassword)
+      catch (PdfEngineException x) when (x.Failure is PdfFailure.PasswordRequired or PdfFailure.WrongPassword)
       {
         // The prompt repeats until the file opens or the user cancels. Null means cancelled, and
         // the command stops without a message.
-        pw = Dlg.AskPassword(this, "Password needed", x.Failure == PdfFailure.BadPassword ? "That password did not open the file. Try again." : Path.GetFileName(path) + " is password protected. Type its password to open it. The password stays on this PC.");
+        pw = Dlg.AskPassword(this, "Password needed", x.Failure == PdfFailure.WrongPassword ? "That password did not open the file. Try again." : Path.GetFileName(path) + " is password protected. Type its password to open it. The password stays on this PC.");
         if (pw is null) return null;
       }
     }
@@ -892,9 +895,9 @@ internal sealed class MainForm : Form
         await Task.Run(() => PdfIo.PageCount(bytes, p));      // validates (and decrypts the check)
         return new MergeInput(bytes, null, pw);
       }
-      catch (PdfEngineException x) when (x.Failure is PdfFailure.PasswordRequired or PdfFailure.BadPassword)
+      catch (PdfEngineException x) when (x.Failure is PdfFailure.PasswordRequired or PdfFailure.WrongPassword)
       {
-        pw = Dlg.AskPassword(this, "Password needed", x.Failure == PdfFailure.BadPassword ? "That password did not open the file. Try again." : Path.GetFileName(path) + " is password protected. Type its password to include it.");
+        pw = Dlg.AskPassword(this, "Password needed", x.Failure == PdfFailure.WrongPassword ? "That password did not open the file. Try again." : Path.GetFileName(path) + " is password protected. Type its password to include it.");
         if (pw is null) return null;
       }
       catch (PdfEngineException x)
@@ -1204,7 +1207,7 @@ internal sealed class MainForm : Form
 
   private string? PickFolder(string title, string? start)
   {
-    using FolderBrowserDialog dlg = new() { Description = title, UseDescriptionForTitle = true, InitialDirectory = start ?? "" };
+    using FolderBrowserDialog dlg = new() { Description = title, SelectedPath = start ?? "" };
     return dlg.ShowDialog(this) == DialogResult.OK ? dlg.SelectedPath : null;
   }
 
@@ -1675,7 +1678,7 @@ internal sealed class MainForm : Form
       foreach (RenderedPage page in PageRenderer.ExportPages(doc.Data, list, dpiValue, doc.Password))
       {
         // Files are named from the page number of the render, for example report-page-3.png.
-        File.WriteAllBytes(UniquePath(dir, $"{stem}-page-{page.PageNumber}", ".png"), page.Png);
+        File.WriteAllBytes(UniquePath(dir, $"{stem}-page-{page.PageNumber}", ".png"), page.PngBytes);
         count++;
       }
       return count;

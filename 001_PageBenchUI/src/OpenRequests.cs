@@ -25,7 +25,7 @@ internal static class OpenRequests
         try
         {
             using var client = new NamedPipeClientStream(
-                ".", PipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+                ".", PipeName, PipeDirection.Out, PipeOptions.None);
             // Waits at most 1.5 seconds; no listener shows up as a timeout and the method returns
             // false.
             client.Connect(1500);
@@ -47,10 +47,10 @@ internal static class OpenRequests
                 {
                     // Only one server instance exists, and a new one is created for each
                     // connection after the last is disposed.
-                    await using var server = new NamedPipeServerStream(
+                    using var server = new NamedPipeServerStream(
                         PipeName, PipeDirection.In, 1,
                         PipeTransmissionMode.Byte,
-                        PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                        PipeOptions.Asynchronous);
                     await server.WaitForConnectionAsync(stop);
                     using var reader = new StreamReader(server);
                     var line = await reader.ReadLineAsync(stop);
