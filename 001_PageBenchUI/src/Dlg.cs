@@ -60,6 +60,10 @@ internal sealed class Dlg : Form
         FlowLayoutPanel buttons = new() { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Anchor = AnchorStyles.Right };
         buttons.Controls.AddRange(new Control[] { _cancel, _ok });
         Wide(buttons);
+        // Mono sizes the columns only from controls in one column, so the table is made as wide as
+        // its widest control across both.
+        _table.MinimumSize = new Size(_table.Controls.Cast<Control>().Where(c => _table.GetColumnSpan(c) == 2)
+            .Max(c => (c.AutoSize ? c.GetPreferredSize(Size.Empty).Width : c.Width) + c.Margin.Horizontal) + _table.Padding.Horizontal, 0);
         return ShowDialog(owner) == DialogResult.OK;
     }
 
