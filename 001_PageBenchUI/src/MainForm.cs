@@ -1317,7 +1317,7 @@ internal sealed class MainForm : Form
     if (this._doc is null) return;
     using Dlg d = new("Split into files", "Split");
     ComboBox mode = d.Row("Split", new ComboBox { Width = 260, DropDownStyle = ComboBoxStyle.DropDownList });
-    mode.Items.AddRange(new object[] { "Every N pages", "Each page into its own file", "By page ranges (for example 1-3,4-6)" });
+    mode.Items.AddRange(new object[] { "Every N pages", "Each page into its own file", "By page ranges (for example 1-3;4-6)" });
     mode.SelectedIndex = 0;
     TextBox value = d.Row("N, or the ranges", new TextBox { Width = 260, Text = "1" });
     TextBox folder = new() { Width = 260, Text = this.DefaultFolder() };
