@@ -344,8 +344,9 @@ internal sealed class MainForm : Form
       }
     };
 
-    this._preview.PointPicked += (x, y) => Run(() => OnPointPickedAsync(x, y));
-    this._preview.RectPicked += (a, b, c, d) => Run(() => OnRectPickedAsync(a, b, c, d));
+    // A pick during a command is dropped and must not clear that command's busy state.
+    this._preview.PointPicked += (x, y) => _ = SafeAsync(() => OnPointPickedAsync(x, y), ui: !_busy);
+    this._preview.RectPicked += (a, b, c, d) => _ = SafeAsync(() => OnRectPickedAsync(a, b, c, d), ui: !_busy);
 
     SplitContainer split = new() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
     split.Panel1.Controls.Add(this._thumbs);
