@@ -1,5 +1,3 @@
-using System.IO.Pipes;
-using System.Windows.Forms.VisualStyles;
 using PageBench.Core.Config;
 using Serilog;
 

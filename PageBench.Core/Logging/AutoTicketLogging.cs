@@ -1,6 +1,5 @@
 using System.Reflection;
 using Serilog;
-using Serilog.Core;
 using Serilog.Events;
 using Serilog.Sinks.AutoTicket;
 

@@ -1,11 +1,3 @@
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.Annotations;
-using PdfSharp.Pdf.IO;
-using PdfSharp.Pdf.Security;
-using System.Security.Cryptography;
-using PdfSharp.Fonts;
-
 namespace PageBench.Core.Pdf;
 
 /// <summary>What kind of mark to add.</summary>

@@ -1,6 +1,3 @@
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-
 namespace PageBench.Core.Pdf;
 
 public sealed record CompressOptions(

@@ -1,7 +1,4 @@
 using PDFtoImage;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using SkiaSharp;
 using Conv = PDFtoImage.Conversion;
 

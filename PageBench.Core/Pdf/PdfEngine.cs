@@ -5,9 +5,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.AcroForms;
 using PdfSharp.Pdf.Annotations;
 using PdfSharp.Pdf.Advanced;
-using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.IO;
-using PdfSharp.Pdf.Security;
 using SkiaSharp;
 
 namespace PageBench.Core.Pdf;

@@ -1,9 +1,6 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Annotations;
 using PdfSharp.Pdf.IO;
-using PdfSharp.Pdf.Security;
-using System.Security.Cryptography;
 using PdfSharp.Fonts;
 
 namespace PageBench.Core.Pdf;
