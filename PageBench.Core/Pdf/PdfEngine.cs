@@ -74,7 +74,7 @@ public static class PdfEngine
         var maxDpi = new Dictionary<int, double>();
         foreach (var p in doc.Pages)
         {
-            if (((PdfDictionary)p.Resources)?.Elements.GetDictionary("/XObject") is not { } xobjects) continue;
+            if (p.Resources?.Elements.GetDictionary("/XObject") is not { } xobjects) continue;
             // The pixel cap is the page's longest side in inches times the DPI, with the DPI
             // clamped to 36..600. An A4 page (842 pt tall) at 150 DPI gives 842 / 72 * 150 ≈ 1754
             // pixels.
@@ -233,10 +233,10 @@ public static class PdfEngine
 
     /// <summary>
     /// Field names the form does not have come back in
-    /// <see cref="FillResult.NotFound"/> — a typo'd name must never turn
+    /// <see cref="FillResult.UnknownFields"/> — a typo'd name must never turn
     /// silently into a reported success. A match that fails to apply (a
     /// read-only field, a value outside a list's options, a push button) goes
-    /// to <see cref="FillResult.NotApplied"/>, and the file is still written.
+    /// to <see cref="FillResult.NotFilled"/>, and the file is still written.
     /// </summary>
     public static FillResult FillForm(byte[] data, IReadOnlyDictionary<string, string> values, string? password = null)
     {
@@ -327,7 +327,7 @@ public static class PdfEngine
             for (var i = 0; i < page.Annotations.Count; i++)
             {
                 var a = page.Annotations[i];
-                if (((PdfDictionary)a).Elements.GetName(PdfAnnotation.Keys.Subtype) == "/Widget")
+                if (a.Elements.GetName(PdfAnnotation.Keys.Subtype) == "/Widget")
                     widgets.Add(a);
             }
             if (widgets.Count == 0) continue;
@@ -383,7 +383,7 @@ public static class PdfEngine
     /// before touching <c>PdfDocument.AcroForm</c>.
     /// </summary>
     internal static bool HasForm(PdfDocument doc) =>
-        ((PdfDictionary)doc.Internals.Catalog).Elements.ContainsKey("/AcroForm");
+        doc.Internals.Catalog.Elements.ContainsKey("/AcroForm");
 
     private static IEnumerable<PdfAcroField> AllFields(PdfAcroField.PdfAcroFieldCollection fields)
     {
@@ -507,8 +507,6 @@ public static class PdfEngine
         var ft = (Inherited(widget, PdfAcroField.Keys.FT) as PdfName)?.Value;
         var ff = (Inherited(widget, PdfAcroField.Keys.Ff) as PdfInteger)?.Value ?? 0;
 
-        // The widget rectangle is moved by the MediaBox origin and flipped
-        // to the Y-down drawing space.
         var media = page.MediaBox;
         // The rectangle is shifted by the MediaBox origin and flipped to the Y-down space. With
         // origin (0,0), a page 792 pt high and Y2 = 700, the box top lands at y = 92.
@@ -529,9 +527,7 @@ public static class PdfEngine
                 var size = FontSizeOf(widget, box.Height);
                 var font = new XFont("Arial", size, XFontStyleEx.Regular,
                     new XPdfFontOptions(PdfFontEncoding.Unicode));
-                // These are the standard field-flag bits: 1<<12 is multiline text, 1<<15 is radio
-                // and 1<<16 is push button.
-                var multiline = (ff & (1 << 12)) != 0;
+                var multiline = (ff & (int)PdfAcroFieldFlags.Multiline) != 0;
                 var pad = new XRect(box.X + 2, box.Y + 1, Math.Max(1, box.Width - 4), Math.Max(1, box.Height - 2));
                 if (multiline)
                     gfx.DrawString(text, font, XBrushes.Black, pad, XStringFormats.TopLeft);
@@ -541,19 +537,19 @@ public static class PdfEngine
             }
             case "/Btn":
             {
-                if ((ff & 1 << 16) != 0) return; // push button
+                if ((ff & (int)PdfAcroFieldFlags.Pushbutton) != 0) return;
                 var on = widget.Elements.GetName(PdfAnnotation.Keys.AS);
                 var turned = !string.IsNullOrEmpty(on) && on != "/Off";
                 // For checkboxes with no "on" /AS, the field's /V counts only if this widget's
                 // normal appearance has that state. Radios skip this fallback: their /V comes from
                 // the shared parent, so only /AS decides which dot is drawn.
-                if (!turned && v is PdfName vn && vn.Value != "/Off" && (ff & 1 << 15) == 0)
+                if (!turned && v is PdfName vn && vn.Value != "/Off" && (ff & (int)PdfAcroFieldFlags.Radio) == 0)
                     turned = widget.Elements.GetDictionary(PdfAnnotation.Keys.AP)?.Elements.GetDictionary("/N")?.Elements.ContainsKey(vn.Value) ?? false;
                 if (!turned) return;
                 // The stroke width is one ninth of the smaller side, at least 1: an 18 pt box gets
                 // a 2 pt stroke.
                 var pen = new XPen(XColors.Black, Math.Max(1, Math.Min(box.Width, box.Height) / 9.0));
-                if ((ff & 1 << 15) != 0) // radio: filled dot
+                if ((ff & (int)PdfAcroFieldFlags.Radio) != 0) // radio: filled dot
                 {
                     var d = Math.Min(box.Width, box.Height) * 0.5;
                     gfx.DrawEllipse(XBrushes.Black, box.X + (box.Width - d) / 2, box.Y + (box.Height - d) / 2, d, d);
@@ -673,7 +669,7 @@ public static class PdfEngine
         using var doc = PdfIo.Open(data, password, PdfDocumentOpenMode.Modify);
         // The page objects are captured before any removal, so original[k] still names the k-th
         // source page after the indices in doc.Pages have shifted.
-        var original = Enumerable.Cast<PdfPage>(doc.Pages).ToList(); // originals, in order
+        var original = doc.Pages.Cast<PdfPage>().ToList(); // originals, in order
         var keep = wanted.ToHashSet();
         for (var i = original.Count - 1; i >= 0; i--)
             if (!keep.Contains(i)) doc.Pages.RemoveAt(i);
@@ -1025,7 +1021,7 @@ public static class PdfEngine
                 h.Elements["/QuadPoints"] = Numbers(doc, x0, y1, x1, y1, x0, y0, x1, y0);
                 // Annotation colours use 0..1 components, not 0..255.
                 h.Elements["/C"] = Numbers(doc, c.r / 255.0, c.g / 255.0, c.b / 255.0);
-                h.Elements.SetInteger(PdfAnnotation.Keys.F, 4); // print
+                h.Elements.SetInteger(PdfAnnotation.Keys.F, (int)PdfAnnotationFlags.Print);
                 if (spec.Text.Length > 0) h.Elements.SetString(PdfAnnotation.Keys.Contents, spec.Text);
                 page.Annotations.Add(h);
             }
