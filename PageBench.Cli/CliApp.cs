@@ -180,7 +180,6 @@ public static class CliApp
         var input = o.Positional[0];
         var pw = o.Password();
         var force = o.Flag("--force");
-        byte[] data;
         if (input.Contains('*') || input.Contains('?'))
         {
             if (!c.Allow(Feature.Batch)) return 2;
@@ -214,7 +213,7 @@ public static class CliApp
             return failed == 0 ? 0 : 1;
         }
         input = InputFile(input);
-        data = op(File.ReadAllBytes(input), pw, o);
+        var data = op(File.ReadAllBytes(input), pw, o);
         WriteOutput(o.Required("--out"), data, input, force);
         c.Out.WriteLine($"Saved {o.Required("--out")}");
         return 0;
@@ -233,8 +232,8 @@ public static class CliApp
     {
         var png = File.ReadAllBytes(InputFile(o.Required("--image")));
         // An absent --x or --y stays null instead of 0, leaving the placement to the anchor.
-        double? x = o.Option("--x") is { } xv ? o.Double("--x", 0) : null;
-        double? y = o.Option("--y") is { } yv ? o.Double("--y", 0) : null;
+        double? x = o.Option("--x") is not null ? o.Double("--x", 0) : null;
+        double? y = o.Option("--y") is not null ? o.Double("--y", 0) : null;
         return PdfEngine.StampImage(data, png, new StampImageOptions(
             o.Option("--pages") ?? "last", ParseCorner(o.Option("--anchor") ?? "bottom-right"),
             x, y, o.Double("--width", 140), 36), password);
@@ -439,10 +438,10 @@ public static class CliApp
     /// handed in, otherwise from the license.</summary>
     private sealed class Ctx
     {
-        private readonly Func<bool>? paid;
+        private readonly Func<bool>? _isPaid;
         private bool? _paid;
 
-        public Ctx(TextWriter output, TextWriter error, Func<bool>? isPaid) { paid = isPaid; Out = output; Err = error; }
+        public Ctx(TextWriter output, TextWriter error, Func<bool>? isPaid) { _isPaid = isPaid; Out = output; Err = error; }
 
         public TextWriter Out { get; }
         public TextWriter Err { get; }
@@ -454,7 +453,7 @@ public static class CliApp
                 // The edition is worked out once per run; isPaid is called at most once, and a
                 // command that asks twice gets the same answer.
                 if (_paid is { } known) return known;
-                if (paid is not null) return (_paid = paid()).Value;
+                if (_isPaid is not null) return (_paid = _isPaid()).Value;
                 // Initialize runs only when the caller gave no answer, so the license is not read
                 // for free commands.
                 AppLicense.Initialize();

@@ -346,7 +346,7 @@ internal sealed class MainForm : Form
 
     // A pick during a command is dropped and must not clear that command's busy state.
     this._preview.PointPicked += (x, y) => _ = SafeAsync(() => OnPointPickedAsync(x, y), ui: !_busy);
-    this._preview.RectPicked += (a, b, c, d) => _ = SafeAsync(() => OnRectPickedAsync(a, b, c, d), ui: !_busy);
+    this._preview.RectPicked += (x0, y0, x1, y1) => _ = SafeAsync(() => OnRectPickedAsync(x0, y0, x1, y1), ui: !_busy);
 
     SplitContainer split = new() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
     split.Panel1.Controls.Add(this._thumbs);
@@ -634,7 +634,7 @@ internal sealed class MainForm : Form
   // Both are static: they only know their arguments, and MakeThumb runs on the thread pool.
   private static Bitmap MakeThumb(byte[] data, int index0, string? password)
   {
-    byte[] png = PageRenderer.Thumbnail(data, index0, 112, password).PngBytes;
+    byte[] png = PageRenderer.Thumbnail(data, index0, ThumbW - 8, password).PngBytes;
     using System.IO.MemoryStream ms = new(png);
     using Image img = Image.FromStream(ms);
     Bitmap bmp = new(ThumbW, ThumbH);
@@ -867,8 +867,7 @@ internal sealed class MainForm : Form
       {
         // The lambda gets this attempt's password.
         string? p = pw;
-        DocumentSession s = await Task.Run(() => DocumentSession.Open(path, p));
-        return s;
+        return await Task.Run(() => DocumentSession.Open(path, p));
       }
       catch (PdfEngineException x) when (x.Failure is PdfFailure.PasswordRequired or PdfFailure.WrongPassword)
       {
@@ -1538,9 +1537,9 @@ internal sealed class MainForm : Form
     {
       PdfPageInfo info = this.PageInfoFor(page) ?? throw new PdfEngineException(PdfFailure.Unsupported, "That page is no longer there.");
       (double x, double y) = PageGeometry.ToPoints(info, fx, fy);
-      (double left, double bottom) = PageGeometry.CentreOn(info, x, y, w, ratio);
+      (double left, double top) = PageGeometry.CentreOn(info, x, y, w, ratio);
       // The spec names just this one page, 1-based.
-      StampImageOptions options = new((page + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), Corner.BottomRight, left, bottom, w, 36);
+      StampImageOptions options = new((page + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), Corner.BottomRight, left, top, w, 36);
       await this.ApplyAsync("signature image", (data, pw) => PdfEngine.StampImage(data, image, options, pw), new[] { page }, "Added the signature picture. Undo is in the Edit menu.");
     };
     _onRect = null;
@@ -1577,8 +1576,8 @@ internal sealed class MainForm : Form
       this._onPoint = null;
       _onRect = async (x0, y0, x1, y1) =>
       {
-        (double l, double b, double r, double t) = PageGeometry.RectToPoints(this.PageInfoFor(page) ?? throw new PdfEngineException(PdfFailure.Unsupported, "That page is no longer there."), x0, y0, x1, y1);
-        AnnotationSpec spec = new(AnnotationKind.Highlight, page + 1, l, b, r, t, "", "", "FFEB3B");
+        (double x, double y, double width, double height) = PageGeometry.RectToPoints(this.PageInfoFor(page) ?? throw new PdfEngineException(PdfFailure.Unsupported, "That page is no longer there."), x0, y0, x1, y1);
+        AnnotationSpec spec = new(AnnotationKind.Highlight, page + 1, x, y, width, height, "", "", "FFEB3B");
         await this.ApplyAsync("highlight", (data, pw) => PdfEngine.Annotate(data, new[] { spec }, pw), new[] { page }, "Added the highlight.");
       };
       this._preview.Mode = PickMode.Rectangle;
@@ -1603,11 +1602,11 @@ internal sealed class MainForm : Form
     if (run is not null && !_busy) await run(fx, fy);
   }
 
-  private async Task OnRectPickedAsync(double a, double b, double c, double e)
+  private async Task OnRectPickedAsync(double x0, double y0, double x1, double y1)
   {
     Func<double, double, double, double, Task>? run = this._onRect;
     this.EndPick();
-    if (run is not null && !_busy) await run(a, b, c, e);
+    if (run is not null && !_busy) await run(x0, y0, x1, y1);
   }
 
   private async Task ProtectAsync()

@@ -106,8 +106,8 @@ internal sealed class PagePreview : Control
         base.OnMouseDown(e);
         if (e.Button is not MouseButtons.Left || _picture is null) return;
         if (_mode == PickMode.Point
-            && ToFraction(e.Location) is var pt && pt.HasValue)
-            PointPicked?.Invoke(pt.Value.X, pt.Value.Y);
+            && ToFraction(e.Location) is { } pt)
+            PointPicked?.Invoke(pt.X, pt.Y);
         else if (_mode == PickMode.Rectangle)
         {
             _dragStart = _dragNow = e.Location;
@@ -138,8 +138,8 @@ internal sealed class PagePreview : Control
         Invalidate();
         if (Math.Abs(a.X - b.X) < 4 || Math.Abs(a.Y - b.Y) < 4) return; // treat as a stray click
         // Corners are sent as start then end, not ordered, so dragging up-left gives x1 > x2.
-        if (ToFraction(a) is { } p && ToFraction(b) is var q && q.HasValue)
-            RectPicked?.Invoke(p.X, p.Y, q.Value.X, q.Value.Y);
+        if (ToFraction(a) is { } p && ToFraction(b) is { } q)
+            RectPicked?.Invoke(p.X, p.Y, q.X, q.Y);
     }
 
     protected override void Dispose(bool disposing)
